@@ -18,7 +18,9 @@ internal sealed class CmpPreviewUrlResolver : ICmpPreviewUrlResolver
     }
 
     public Task<string?> ResolvePreviewUrlAsync(IContent content, string locale)
-        => Task.FromResult(_siteDefinition.SiteUrl is { } site && _urlResolver.GetUrl(content.ContentLink, locale, preview: true) is { } path
-            ? new Uri(site, path).ToString()
-            : null);
+        => Task.FromResult(AbsoluteUrl(_urlResolver, _siteDefinition, content.ContentLink, locale, preview: true));
+
+    /// <summary>The host's URL for the content on the site's address; null where the host has either none.</summary>
+    internal static string? AbsoluteUrl(UrlResolver urlResolver, SiteDefinition siteDefinition, ContentReference contentLink, string? language, bool preview)
+        => siteDefinition.SiteUrl is { } site && urlResolver.GetUrl(contentLink, language, preview) is { } path ? new Uri(site, path).ToString() : null;
 }

@@ -3,6 +3,7 @@
  * event named by the correlation id. Problems are logged, never thrown.
  */
 using EPiServer.Cms.CmpIntegration.Models;
+using EPiServer.Cms.CmpIntegration.Preview;
 using EPiServer.Core;
 using EPiServer.DataAbstraction;
 using EPiServer.Web.Routing;
@@ -73,10 +74,7 @@ internal sealed class CmpPublishMetadataPostProcessor : IProjectPublishPostProce
                 {
                     publishedAt = (content as IVersionable)?.StartPublish
                         ?? throw new InvalidOperationException($"Content {content.ContentLink} has no publish date.");
-                    publicUrl = _siteDefinition.SiteUrl is { } site
-                        && _urlResolver.GetUrl(content.ContentLink, (content as ILocalizable)?.Language.Name, preview: false) is { } path
-                        ? new Uri(site, path).ToString()
-                        : null;
+                    publicUrl = CmpPreviewUrlResolver.AbsoluteUrl(_urlResolver, _siteDefinition, content.ContentLink, (content as ILocalizable)?.Language.Name, preview: false);
                     if (publicUrl is null)
                     {
                         _log.LogPublicUrlUnresolved(content.ContentGuid, taskId);

@@ -214,7 +214,7 @@ namespace EPiServer.Cms.CmpIntegration.AssetMapping
                     values = collection.ListValues;
                     createItemProperty = () => _propertyDataFactory.CreateItemProperty(propertyDefinition);
                     break;
-                case var _ when property is PropertyContentReferenceList listProperty:
+                case PropertyContentReferenceList listProperty:
                     values = (IList)listProperty.List;
                     createItemProperty = () => _propertyDataFactory.CreateInstance(PropertyDataType.ContentReference);
                     break;

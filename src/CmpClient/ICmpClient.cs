@@ -5,7 +5,6 @@
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
-using EPiServer.Cms.CmpIntegration.CmpClient;
 
 namespace EPiServer.Cms.CmpIntegration.CmpClient
 {

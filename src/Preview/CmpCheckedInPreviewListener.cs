@@ -6,7 +6,6 @@
  * escape.
  */
 using System;
-using System.Security.Principal;
 using System.Threading.Tasks;
 using EPiServer;
 using EPiServer.Core;
@@ -91,9 +90,8 @@ internal sealed class CmpCheckedInPreviewListener : IEventListener
 
             // Resolve the preview URL under the captured principal; the scope restores
             // the previous principal when it ends.
-            IPrincipal appPrincipal = _principalAccessor.Principal;
             string resolvedUrl;
-            using (new PrincipalScope(appPrincipal, _scopedPrincipalAccessor))
+            using (new PrincipalScope(_principalAccessor.Principal, _scopedPrincipalAccessor))
             {
                 // The await is inside the using, so the scope stays in place until the resolver's
                 // task completes.
